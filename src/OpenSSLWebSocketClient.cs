@@ -305,7 +305,12 @@ namespace OpenSslWebSocketClientLib
             var ms = new MemoryStream();
             ms.WriteByte(opcodeByte);
             WriteLength(ms, payload.Length);
-            ms.Write(payload, 0, payload.Length);
+
+            // Client frames are masked with a fresh 4-byte key
+            byte[] mask = Guid.NewGuid().ToByteArray();
+            ms.Write(mask, 0, 4);
+            for (int i = 0; i < payload.Length; i++)
+                ms.WriteByte((byte)(payload[i] ^ mask[i % 4]));
 
             lock (_sendLock)
             {
@@ -316,16 +321,16 @@ namespace OpenSslWebSocketClientLib
         private void WriteLength(Stream stream, int length)
         {
             if (length <= 125)
-                stream.WriteByte((byte)length);
+                stream.WriteByte((byte)(length | 0x80));
             else if (length <= 65535)
             {
-                stream.WriteByte(126);
+                stream.WriteByte(126 | 0x80);
                 stream.WriteByte((byte)(length >> 8));
                 stream.WriteByte((byte)(length & 0xFF));
             }
             else
             {
-                stream.WriteByte(127);
+                stream.WriteByte(127 | 0x80);
                 byte[] bytes = BitConverter.GetBytes((long)length);
                 if (BitConverter.IsLittleEndian) Array.Reverse(bytes);
                 stream.Write(bytes, 0, 8);
