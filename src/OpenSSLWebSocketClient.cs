@@ -265,7 +265,7 @@ namespace OpenSslWebSocketClientLib
                             Close();
                             break;
                         case 9:
-                            SendPong();
+                            SendFrame(0x8A, payload);
                             break;
                         case 10:
                             break; // Pong
