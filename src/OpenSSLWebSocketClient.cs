@@ -341,6 +341,7 @@ namespace OpenSslWebSocketClientLib
         {
             if (!_running) return;
             _running = false;
+            if (_recvThread != Thread.CurrentThread) SendFrame(0x88, new byte[0]);
             if (_recvThread != Thread.CurrentThread) _recvThread?.Join();
             if (_ssl != IntPtr.Zero) OpenSSL.SSL_free(_ssl);
             if (_ctx != IntPtr.Zero) OpenSSL.SSL_CTX_free(_ctx);
