@@ -17,6 +17,8 @@ namespace OpenSslWebSocketClientLib
         public static extern void SSL_CTX_free(IntPtr ctx);
         [DllImport(LIBSSL, CallingConvention = CallingConvention.Cdecl)]
         public static extern void SSL_CTX_set_verify(IntPtr ctx, int mode, IntPtr callback);
+        [DllImport(LIBSSL, CallingConvention = CallingConvention.Cdecl)]
+        public static extern int SSL_CTX_set_default_verify_paths(IntPtr ctx);
 
         [DllImport(LIBSSL, CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr SSL_new(IntPtr ctx);
@@ -24,6 +26,8 @@ namespace OpenSslWebSocketClientLib
         public static extern void SSL_free(IntPtr ssl);
         [DllImport(LIBSSL, CallingConvention = CallingConvention.Cdecl)]
         public static extern void SSL_set_fd(IntPtr ssl, int fd);
+        [DllImport(LIBSSL, CallingConvention = CallingConvention.Cdecl)]
+        public static extern int SSL_set1_host(IntPtr ssl, string hostname);
         [DllImport(LIBSSL, CallingConvention = CallingConvention.Cdecl)]
         public static extern int SSL_connect(IntPtr ssl);
         [DllImport(LIBSSL, CallingConvention = CallingConvention.Cdecl)]

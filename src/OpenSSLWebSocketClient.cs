@@ -67,15 +67,17 @@ namespace OpenSslWebSocketClientLib
             // Init SSL
             var method = OpenSSL.TLS_client_method();
             _ctx = OpenSSL.SSL_CTX_new(method);
+            OpenSSL.SSL_CTX_set_verify(_ctx, OpenSSL.SSL_VERIFY_PEER, IntPtr.Zero);
+            OpenSSL.SSL_CTX_set_default_verify_paths(_ctx);
             _ssl = OpenSSL.SSL_new(_ctx);
-            OpenSSL.SSL_CTX_set_verify(_ctx, OpenSSL.SSL_VERIFY_NONE, IntPtr.Zero);
 
             // Attach FD
             int fd = (int)_tcpClient.Client.Handle;
             OpenSSL.SSL_set_fd(_ssl, fd);
 
-            // Set SNI hostname
+            // Set SNI hostname, and the name the server's certificate must hold
             OpenSSL.SetSNI(_ssl, _host);
+            OpenSSL.SSL_set1_host(_ssl, _host);
 
             // TLS handshake
             if (OpenSSL.SSL_connect(_ssl) != 1)

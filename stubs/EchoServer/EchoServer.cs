@@ -1,6 +1,7 @@
 // Stand-in for the wss:// server that a user of OpenSslWebSocketClientLib connects to: Kestrel with a
 // self-signed certificate made at start, on 127.0.0.1, echoing each WebSocket message at /ws.
 using System;
+using System.IO;
 using System.Net;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -15,14 +16,22 @@ namespace EchoServer
 {
     public static class EchoServer
     {
-        public static void Main(string[] args) => Start(int.Parse(args[0]), TimeSpan.FromSeconds(10)).WaitForShutdown();
+        public static readonly X509Certificate2 Certificate = new CertificateRequest("CN=localhost", ECDsa.Create(), HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+
+        public static void Main(string[] args)
+        {
+            // Clients trust the certificate through OpenSSL's SSL_CERT_FILE
+            var certFile = Path.Combine(Path.GetTempPath(), "EchoServer.pem");
+            File.WriteAllText(certFile, Certificate.ExportCertificatePem());
+            Console.WriteLine("SSL_CERT_FILE=" + certFile);
+            Start(int.Parse(args[0]), TimeSpan.FromSeconds(10)).WaitForShutdown();
+        }
 
         public static WebApplication Start(int port, TimeSpan keepAlive)
         {
             var builder = WebApplication.CreateSlimBuilder();
-            var request = new CertificateRequest("CN=localhost", ECDsa.Create(), HashAlgorithmName.SHA256);
-            var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
-            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(certificate)));
+            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(Certificate)));
             var app = builder.Build();
 
             // Ping each client; one that does not answer with the ping's data within the timeout is dropped

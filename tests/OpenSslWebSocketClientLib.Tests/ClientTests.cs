@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,6 +15,7 @@ namespace OpenSslWebSocketClientLib.Tests
 {
     public class ClientTests
     {
+        private static readonly string CertFile = TrustServerCertificate();
         private static readonly int Port = StartServer(TimeSpan.FromSeconds(1));
         private static readonly int QuietPort = StartServer(TimeSpan.FromMinutes(10));
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
@@ -20,6 +23,18 @@ namespace OpenSslWebSocketClientLib.Tests
         private readonly BlockingCollection<object> _received = new BlockingCollection<object>();
         private readonly BlockingCollection<Exception> _errors = new BlockingCollection<Exception>();
         private readonly SemaphoreSlim _closed = new SemaphoreSlim(0);
+
+        [DllImport("libc.so.6")]
+        private static extern int setenv(string name, string value, int overwrite);
+
+        private static string TrustServerCertificate()
+        {
+            // OpenSSL reads SSL_CERT_FILE from the native environment
+            var certFile = Path.GetTempFileName();
+            File.WriteAllText(certFile, EchoServer.EchoServer.Certificate.ExportCertificatePem());
+            setenv("SSL_CERT_FILE", certFile, 1);
+            return certFile;
+        }
 
         private static int StartServer(TimeSpan keepAlive)
         {
@@ -32,9 +47,9 @@ namespace OpenSslWebSocketClientLib.Tests
             return port;
         }
 
-        private OpenSslWebSocketClient Client(string path = "/ws", int port = 0)
+        private OpenSslWebSocketClient Client(string path = "/ws", int port = 0, string host = "localhost")
         {
-            var client = new OpenSslWebSocketClient("localhost", port == 0 ? Port : port, path);
+            var client = new OpenSslWebSocketClient(host, port == 0 ? Port : port, path);
             client.OnMessage(_received.Add);
             client.OnBinary(_received.Add);
             client.OnError(_errors.Add);
@@ -81,6 +96,11 @@ namespace OpenSslWebSocketClientLib.Tests
             Assert.Equal("TLS handshake failed", Assert.Throws<Exception>(plain.Connect).Message);
             Assert.Contains("SSL routines", plain.GetOpenSSLError());
             listener.Stop();
+
+            // A name the server's certificate does not hold
+            var wrongName = Client(host: "127.0.0.1");
+            Assert.Equal("TLS handshake failed", Assert.Throws<Exception>(wrongName.Connect).Message);
+            Assert.Contains("certificate verify failed", wrongName.GetOpenSSLError());
 
             // A path the server does not serve
             var ex = Assert.Throws<Exception>(Client("/nope").Connect);
