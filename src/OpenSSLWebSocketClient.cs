@@ -295,7 +295,7 @@ namespace OpenSslWebSocketClientLib
         {
             lock (_sendLock)
             {
-                OpenSSL.SSL_write(_ssl, data, len);
+                if (_ssl != IntPtr.Zero) OpenSSL.SSL_write(_ssl, data, len);
             }
         }
 
@@ -316,7 +316,7 @@ namespace OpenSslWebSocketClientLib
 
             lock (_sendLock)
             {
-                OpenSSL.SSL_write(_ssl, ms.ToArray(), (int)ms.Length);
+                if (_ssl != IntPtr.Zero) OpenSSL.SSL_write(_ssl, ms.ToArray(), (int)ms.Length);
             }
         }
 
@@ -345,7 +345,12 @@ namespace OpenSslWebSocketClientLib
             _running = false;
             if (_recvThread != Thread.CurrentThread) SendFrame(0x88, new byte[0]);
             if (_recvThread != Thread.CurrentThread) _recvThread?.Join();
-            if (_ssl != IntPtr.Zero) OpenSSL.SSL_free(_ssl);
+            lock (_sendLock)
+            {
+                // Sends after this find no handle and write nothing
+                if (_ssl != IntPtr.Zero) OpenSSL.SSL_free(_ssl);
+                _ssl = IntPtr.Zero;
+            }
             if (_ctx != IntPtr.Zero) OpenSSL.SSL_CTX_free(_ctx);
             _tcpClient?.Close();
             _onClose?.Invoke();

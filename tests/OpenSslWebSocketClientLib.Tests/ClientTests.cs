@@ -168,6 +168,9 @@ namespace OpenSslWebSocketClientLib.Tests
             client.SendArray(new byte[] { 0x88, 0x80, 0, 0, 0, 0 }, 6);
             Assert.True(_closed.Wait(Wait));
             Assert.Empty(_errors);
+
+            // The connection is gone, so a later send goes nowhere
+            client.SendText("after close");
         }
 
         [Fact]
