@@ -1,4 +1,3 @@
-using OpenSslWebSocketClientLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
