@@ -187,7 +187,7 @@ namespace OpenSslWebSocketClientLib
                 else
                 {
                     // Handle 0 or -1 explicitly
-                    int err = OpenSSL.SSL_get_error(this._ssl, bytesRead);
+                    int err = OpenSSL.SSL_get_error(_ssl, bytesRead);
                     throw new IOException("SSL_read failed: error code " + err + " " + GetOpenSSLError());
                 }
             }
