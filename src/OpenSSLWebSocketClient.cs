@@ -131,7 +131,7 @@ namespace OpenSslWebSocketClientLib
             // Use the limit in the loop guard
             for (int i = 0; i < MAX_HEADER_LENGTH; i++)
             {
-                // 1. Read one byte
+                // Read one byte
                 if (OpenSSL.SSL_read(_ssl, oneByte, 1) == 0)
                 {
                     // Connection closed or error
@@ -224,7 +224,7 @@ namespace OpenSslWebSocketClientLib
                     // ReadExactBytes handles the SSL_read call for the full payload of 'len'
                     byte[] payload = ReadExactBytes(len);
 
-                    // Case 1: Continuation Frame OR Non-FIN Data Frame (First Fragment)
+                    // Continuation Frame OR Non-FIN Data Frame (First Fragment)
                     if (opcode == 0 || !fin)
                     {
                         if (_fragmentBuffer == null)
